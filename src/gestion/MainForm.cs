@@ -906,7 +906,12 @@ internal class MainForm : Form
     private void Open(string file, string arguments)
     {
         try { Process.Start(new ProcessStartInfo(file, arguments) { UseShellExecute = true }); }
-        catch (Exception exception) { Append("Ouverture impossible : " + exception.Message + "\n", Theme.Red); }
+        catch (Exception exception)
+        {
+            // Mono on Linux does not hand a folder, an address or a .bat to xdg-open itself.
+            if (Environment.OSVersion.Platform == PlatformID.Unix && file != "xdg-open") { Open("xdg-open", Quote(file)); return; }
+            Append("Ouverture impossible : " + exception.Message + "\n", Theme.Red);
+        }
     }
 
     private void OpenDashboard()
