@@ -32,7 +32,11 @@ public abstract class Harness
     {
         MainForm form = new MainForm(root, "", launch);
         form.Show();
-        Until(delegate { return Status(form).Contains("version") || Status(form).Contains("État illisible") || Status(form).Contains("Outils introuvables"); }, "the first state read");
+        Until(delegate
+        {
+            string status = Status(form);
+            return status.Contains("version") || status.Contains("État illisible") || status.Contains("Outils introuvables");
+        }, "the first state read");
         return form;
     }
 
