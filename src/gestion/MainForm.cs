@@ -612,7 +612,7 @@ internal class MainForm : Form
         Card card = new Card();
         card.Height = 92;
         card.Margin = new Padding(2, 3, 8, 5);
-        if (red) card.Border = Color.FromArgb(120, 255, 101, 125);
+        if (red) card.Border = Color.FromArgb(120, Theme.Red);
 
         Label title = MakeLabel(number + "   " + name, 9.5f, FontStyle.Bold, red ? Theme.Red : Theme.Text);
         title.BackColor = Theme.Panel;
