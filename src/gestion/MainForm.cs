@@ -544,9 +544,8 @@ internal class MainForm : Form
         }
 
         StringBuilder engines = new StringBuilder("Moteurs        ");
-        List<Dictionary<string, object>> committed = Json.L(state, "moteurs");
         int listening = 0;
-        foreach (Dictionary<string, object> moteur in committed)
+        foreach (Dictionary<string, object> moteur in Json.L(state, "moteurs"))
         {
             bool on = Json.B(moteur, "en_ecoute");
             if (on) listening++;
