@@ -708,10 +708,9 @@ internal class MainForm : Form
             arguments += " -Oui";
         }
 
-        ProcessStartInfo info;
         try
         {
-            info = PowerShell(arguments);
+            ProcessStartInfo info = PowerShell(arguments);
             info.RedirectStandardInput = true;
             Process process = new Process();
             process.StartInfo = info;
